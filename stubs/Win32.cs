@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 // Stand-in for the Windows API calls the module makes (oleaut32, kernel32, advapi32), which do not
 // exist here: only the members the module calls, doing the same work with the runtime's own means.
 partial class Module {
-    static uint lastError;
+    public static uint lastError;
 
     /// <summary>
     /// A BSTR as Mono's Marshal.StringToBSTR lays it out: the byte length in the 4 bytes before the
@@ -96,10 +96,13 @@ partial class Module {
     }
 
     /// <summary>
-    /// Writes a REG_MULTI_SZ (type 7), the one type the module writes, into the runtime's registry.
+    /// Writes a REG_MULTI_SZ (type 7), the one type the module writes, into the runtime's registry;
+    /// any other type is refused with ERROR_INVALID_PARAMETER.
     /// A key handle is the GCHandle of a Microsoft.Win32.RegistryKey.
     /// </summary>
     public unsafe static int RegSetValueExA(HKEY__* hKey, sbyte* lpValueName, uint Reserved, uint dwType, byte* lpData, uint cbData) {
+        if (dwType != 7)
+            return 87;
         Microsoft.Win32.RegistryKey key = (Microsoft.Win32.RegistryKey)GCHandle.FromIntPtr((IntPtr)hKey).Target;
         String list = new String((sbyte*)lpData, 0, (int)cbData);
         key.SetValue(new String(lpValueName), list.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries),
