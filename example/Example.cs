@@ -15,7 +15,7 @@ static class Example {
 
         void* pv;
         _GUID iid = default(_GUID);
-        Module.qq(null, &iid, &pv);
+        Module.CreateInstance(null, &iid, &pv);
         CEmailMessage* e = (CEmailMessage*)pv;
 
         IntPtr[] bstrs = new IntPtr[10];
@@ -26,28 +26,28 @@ static class Example {
             bstrs[2 * i - 2] = Marshal.StringToBSTR(parts[0].Trim());
             bstrs[2 * i - 1] = Marshal.StringToBSTR(parts[1]);
         }
-        Module.pp(e, (ushort*)bstrs[0]);
-        Module.pr(e, (ushort*)bstrs[1]);
-        Module.pw(e, (ushort*)bstrs[2], (ushort*)bstrs[3]);
-        Module.ps(e, (ushort*)bstrs[4], (ushort*)bstrs[5]);
-        Module.pt(e, (ushort*)bstrs[6], (ushort*)bstrs[7]);
-        Module.pu(e, (ushort*)bstrs[8], (ushort*)bstrs[9]);
+        Module.SetSubject(e, (ushort*)bstrs[0]);
+        Module.SetBody(e, (ushort*)bstrs[1]);
+        Module.SetFrom(e, (ushort*)bstrs[2], (ushort*)bstrs[3]);
+        Module.AddTo(e, (ushort*)bstrs[4], (ushort*)bstrs[5]);
+        Module.AddCC(e, (ushort*)bstrs[6], (ushort*)bstrs[7]);
+        Module.AddBCC(e, (ushort*)bstrs[8], (ushort*)bstrs[9]);
         foreach (IntPtr b in bstrs)
             Marshal.FreeBSTR(b);
 
         ushort* text;
-        Module.po(e, &text);
+        Module.GetSubject(e, &text);
         Console.WriteLine("Subject: " + Marshal.PtrToStringBSTR((IntPtr)text));
         Marshal.FreeBSTR((IntPtr)text);
-        Module.pq(e, &text);
+        Module.GetBody(e, &text);
         Console.WriteLine("Body: " + Marshal.PtrToStringBSTR((IntPtr)text));
         Marshal.FreeBSTR((IntPtr)text);
-        Quiksoft.EasyMail.SMTP.EmailMessage msg = Module.ql((am*)((byte*)e + 16));
+        Quiksoft.EasyMail.SMTP.EmailMessage msg = Module.GetEmailMessage((EmailMessageRoot*)((byte*)e + 16));
         Console.WriteLine("From: {0} <{1}>", msg.From.Name, msg.From.Email);
         foreach (Quiksoft.EasyMail.SMTP.Recipient r in msg.Recipients)
             Console.WriteLine("{0}: {1} <{2}>", r.Type, r.Name, r.Email);
 
-        Module.rq((ATL.at*)e);
+        Module.DestroyObject((ATL.at*)e);
         Module.free(e);
         Module.DllMain(null, 0, null);
         return 0;

@@ -7,7 +7,7 @@ partial class Module {
     /// The handle stored at offset 16 holds the EmailMessage, and the one at offset 20 holds the
     /// BodyPart. The returned BSTR is newly allocated and belongs to the caller.
     /// </summary>
-    public unsafe static int po(CEmailMessage* e, ushort** pVal) {
+    public unsafe static int GetSubject(CEmailMessage* e, ushort** pVal) {
         IntPtr ptr = new IntPtr(*(int*)((byte*)e + 16));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
@@ -22,7 +22,7 @@ partial class Module {
         return 0;
     }
 
-    public unsafe static int pp(CEmailMessage* e, ushort* newVal) {
+    public unsafe static int SetSubject(CEmailMessage* e, ushort* newVal) {
         IntPtr ptr;
         *((int*)(&ptr)) = *(int*)((byte*)e + 16);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -35,7 +35,7 @@ partial class Module {
         return 0;
     }
 
-    public unsafe static int pq(CEmailMessage* e, ushort** pVal) {
+    public unsafe static int GetBody(CEmailMessage* e, ushort** pVal) {
         IntPtr ptr = new IntPtr(*(int*)((byte*)e + 20));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.BodyPart msg = (Quiksoft.EasyMail.SMTP.BodyPart) gch.Target;
@@ -50,7 +50,7 @@ partial class Module {
         return 0;
     }
 
-    public unsafe static int pr(CEmailMessage* e, ushort* newVal) {
+    public unsafe static int SetBody(CEmailMessage* e, ushort* newVal) {
         IntPtr ptr;
         *((int*)(&ptr)) = *(int*)((byte*)e + 20);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -62,10 +62,10 @@ partial class Module {
     }
 
     /// <summary>
-    /// ps, pt and pu differ only in the recipient type: To, CC or BCC. Each call adds another
-    /// entry, and duplicates are not checked.
+    /// AddTo, AddCC and AddBCC differ only in the recipient type: To, CC or BCC. Each call adds
+    /// another entry, and duplicates are not checked.
     /// </summary>
-    public unsafe static int ps(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
+    public unsafe static int AddTo(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
         IntPtr ptr;
         *((int*)(&ptr)) = *(int*)((byte*)e + 16);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -79,7 +79,7 @@ partial class Module {
         return 0;
     }
 
-    public unsafe static int pt(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
+    public unsafe static int AddCC(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
         IntPtr ptr;
         *((int*)(&ptr)) = *(int*)((byte*)e + 16);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -93,7 +93,7 @@ partial class Module {
         return 0;
     }
 
-    public unsafe static int pu(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
+    public unsafe static int AddBCC(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
         IntPtr ptr;
         *((int*)(&ptr)) = *(int*)((byte*)e + 16);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -107,7 +107,7 @@ partial class Module {
         return 0;
     }
 
-    public unsafe static int pw(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
+    public unsafe static int SetFrom(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
         IntPtr ptr;
         *((int*)(&ptr)) = *(int*)((byte*)e + 16);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -130,12 +130,12 @@ partial class Module {
     /// <summary>
     /// Reads and writes only 16 bits at offset 28, so the upper part of a wider value is lost.
     /// </summary>
-    public unsafe static int px(CEmailMessage* e, ushort* pVal) {
+    public unsafe static int GetShortValue(CEmailMessage* e, ushort* pVal) {
         *((short*)pVal) = *((short*)((byte*)e + 28));
         return 0;
     }
 
-    public unsafe static int py(CEmailMessage* e, ushort newVal) {
+    public unsafe static int SetShortValue(CEmailMessage* e, ushort newVal) {
         *((ushort*)((byte*)e + 28)) = newVal;
         return 0;
     }
@@ -145,7 +145,7 @@ partial class Module {
     /// output pointer is rejected. A null stored string gives a null copy without error, and only a
     /// failed copy of a non-null string returns an error.
     /// </summary>
-    public unsafe static int pz(CEmailMessage* e, ushort** pVal) {
+    public unsafe static int GetStringValue(CEmailMessage* e, ushort** pVal) {
         int result;
         if (pVal == null) {
             result = -2147467261;
@@ -169,7 +169,7 @@ partial class Module {
         return result;
     }
 
-    public unsafe static int qa(CEmailMessage* e, ushort* newVal) {
+    public unsafe static int SetStringValue(CEmailMessage* e, ushort* newVal) {
         ushort* oldPointer;
         oldPointer = (ushort*)*((int*)((byte*)e + 24));
         int result = 0;
@@ -201,24 +201,24 @@ partial class Module {
     /// Only the pointers are stored and no copy is made, so the caller's strings must stay valid
     /// for as long as these fields are read.
     /// </summary>
-    public unsafe static int qf(CEmailMessage* e, int enAuthMode, ushort* bstrUserName, ushort* bstrPassword) {
+    public unsafe static int SetAuthentication(CEmailMessage* e, int enAuthMode, ushort* bstrUserName, ushort* bstrPassword) {
 	    *((int*)((byte*)e + 36)) = enAuthMode;
         *((int*)((byte*)e + 40)) = (int) bstrUserName;
         *((int*)((byte*)e + 44)) = (int) bstrPassword;
         return 0;
     }
 
-    public unsafe static int qg(CEmailMessage* e, int* pVal) {
+    public unsafe static int GetIntValue(CEmailMessage* e, int* pVal) {
         *pVal = *(int*)((byte*)e + 32);
         return 0;
     }
 
-    public unsafe static int qh(CEmailMessage* e, int newVal) {
+    public unsafe static int SetIntValue(CEmailMessage* e, int newVal) {
         *(int*)((byte*)e + 32) = newVal;
 	    return 0;
     }
 
-    public unsafe static sbyte* qi() {
+    public unsafe static sbyte* GetObjectDescription() {
 	    return null;
     }
 
@@ -226,7 +226,7 @@ partial class Module {
     /// The slot is zeroed after the handle is freed, so the stored value no longer refers to the
     /// freed handle.
     /// </summary>
-    public unsafe static void qk(am* e) {
+    public unsafe static void FreeEmailMessageRoot(EmailMessageRoot* e) {
         IntPtr ptr = new IntPtr(*((int*)e));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
 
@@ -235,21 +235,21 @@ partial class Module {
         *((int*)e) = 0;
     }
 
-    public unsafe static Quiksoft.EasyMail.SMTP.EmailMessage ql(am* e) {
+    public unsafe static Quiksoft.EasyMail.SMTP.EmailMessage GetEmailMessage(EmailMessageRoot* e) {
         IntPtr ptr = new IntPtr(*((int*)e));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
 
         return (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
     }
 
-    public unsafe static Quiksoft.EasyMail.SMTP.EmailMessage qm(am* e) {
+    public unsafe static Quiksoft.EasyMail.SMTP.EmailMessage ToEmailMessage(EmailMessageRoot* e) {
         IntPtr ptr = new IntPtr(*((int*)e));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
 
         return (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
     }
 
-    public unsafe static void qn(an* e) {
+    public unsafe static void FreeBodyPartRoot(BodyPartRoot* e) {
         IntPtr ptr = new IntPtr(*((int*)e));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
 
@@ -258,7 +258,7 @@ partial class Module {
         *((int*)e) = 0;
     }
 
-    public unsafe static Quiksoft.EasyMail.SMTP.BodyPart qo(an* e) {
+    public unsafe static Quiksoft.EasyMail.SMTP.BodyPart GetBodyPart(BodyPartRoot* e) {
         IntPtr ptr;
         *(int*)(&ptr) = *(int*)e;
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
@@ -266,44 +266,44 @@ partial class Module {
         return (Quiksoft.EasyMail.SMTP.BodyPart) gch.Target;
     }
 
-    public unsafe static int qq(void* pv, _GUID* riid, void** ppv) {
+    public unsafe static int CreateInstance(void* pv, _GUID* riid, void** ppv) {
         int hr;
         if (pv == null)
-            hr = qw(null, riid, ppv);
+            hr = CreateObject(null, riid, ppv);
         else
-            hr = qx(pv, riid, ppv);
+            hr = RefuseAggregation(pv, riid, ppv);
 
         return hr;
     }
 
-    public unsafe static uint rc(ATL.ap* e) {
+    public unsafe static uint InternalAddRef(ATL.ap* e) {
         *(int*)((byte*)e + 12) = *((int*)((byte*)e + 12)) + 1;
         return (uint)*((int*)((byte*)e + 12));
     }
 
-    public unsafe static uint rh(ATL.aq* e) {
+    public unsafe static uint AddRef(ATL.aq* e) {
         *((int*)((byte*)e + 4)) = *(int*)((byte*)e + 4) + 1;
         return (uint)*((int*)((byte*)e + 4));
     }
 
-    public unsafe static void rq(ATL.at* e) {
-        ro((CEmailMessage*)e);
+    public unsafe static void DestroyObject(ATL.at* e) {
+        DestroyEmailMessage((CEmailMessage*)e);
     }
 
-    public unsafe static void sg(ATL.ar* e) {
+    public unsafe static void DeleteMemberCriticalSection(ATL.ar* e) {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)e + 4));
     }
 
-    public unsafe static void sh(ATL.CComAutoCriticalSection* e) {
+    public unsafe static void DeleteAutoCriticalSection(ATL.CComAutoCriticalSection* e) {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)e);
     }
 
     /// <summary>
     /// An exception from InitializeCriticalSection becomes an HRESULT. The exception code
-    /// -1073741801 maps to the same code qa returns on a failed copy, and any other code maps to
-    /// -2147467259.
+    /// -1073741801 maps to the same code SetStringValue returns on a failed copy, and any other code
+    /// maps to -2147467259.
     /// </summary>
-    public unsafe static int sj(ATL.CComCriticalSection* e) {
+    public unsafe static int InitCriticalSection(ATL.CComCriticalSection* e) {
         int hr = 0;
 
         try {
@@ -316,10 +316,10 @@ partial class Module {
     }
 
     /// <summary>
-    /// The flag at offset 4 records whether this holder owns the lock, so so leaves the section
-    /// only when it was entered.
+    /// The flag at offset 4 records whether this holder owns the lock, so UnlockCritSecLock leaves
+    /// the section only when it was entered.
     /// </summary>
-    public unsafe static ATL.au* sn(ATL.au* e, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] System.Boolean bInitialLock) {
+    public unsafe static ATL.CComCritSecLock* InitCritSecLock(ATL.CComCritSecLock* e, ATL.CComCriticalSection* cs, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] System.Boolean bInitialLock) {
         *((int*)e) = (int) cs;
         *((byte*)e + 4) = 0;
 
@@ -331,18 +331,18 @@ partial class Module {
         return e;
     }
 
-    public unsafe static void so(ATL.au* e) {
+    public unsafe static void UnlockCritSecLock(ATL.CComCritSecLock* e) {
         if (*((byte*)e + 4) != 0) {
             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int *)e);
             *((byte*)e + 4) = 0;
         }
     }
 
-    public unsafe static void su(ATL.CComTypeInfoHolder.stringdispid* e) {
+    public unsafe static void FreeStringDispid(ATL.CComTypeInfoHolder.stringdispid* e) {
         SysFreeString((ushort*)*(int*)e);
     }
 
-    public unsafe static ushort* ta(ATL.CComBSTR* e) {
+    public unsafe static ushort* GetBstr(ATL.CComBSTR* e) {
         return (ushort*)*(int*)e;
     }
 
@@ -350,7 +350,7 @@ partial class Module {
     /// Both buffers are freed and their pointers cleared, and the count at offset 8 is reset so the
     /// vector reads as empty.
     /// </summary>
-    public unsafe static void tb(ATL.CVMExpansionVector* e) {
+    public unsafe static void ClearExpansionVector(ATL.CVMExpansionVector* e) {
         uint m;
         if ((m = (uint)*(int*)((byte*)e + 0)) != 0) {
                 free((void*)m);
@@ -365,11 +365,11 @@ partial class Module {
         *((int*)((byte*)e + 8)) = 0;
     }
 
-    public unsafe static uint td(ATL.CRegistryVirtualMachine* e) {
+    public unsafe static uint RegistrarAddRef(ATL.CRegistryVirtualMachine* e) {
         return 1;
     }
 
-    public unsafe static uint te(ATL.CRegistryVirtualMachine* e) {
+    public unsafe static uint RegistrarRelease(ATL.CRegistryVirtualMachine* e) {
         return 1;
     }
 
@@ -378,7 +378,7 @@ partial class Module {
     /// bytes the buffer the first field already points to is used, and above that it is
     /// heap-allocated. For example, 64 characters + 1 = 65, doubled to 130, goes to the heap.
     /// </summary>
-    public unsafe static void tg(ATL.cc* e, ushort* psz, uint nCodePage) {
+    public unsafe static void ConvertToAnsi(ATL.CW2AEX* e, ushort* psz, uint nCodePage) {
         if (psz == null)
             *((int*)e) = 0;
         else
@@ -391,22 +391,22 @@ partial class Module {
             {
                 *((int*)e) = (int)malloc((uint)nTargetChars);
                 if ( *((int*)e) == 0)
-                    sk(-2147024882);
+                    ThrowHResult(-2147024882);
             }
 
             if ((WideCharToMultiByte(nCodePage, 0, psz, m, (sbyte*)*(int*)e, nTargetChars, null, null)) == 0)
             {
-                th();
+                ThrowLastWin32();
             }
         }
     }
 
     /// <summary>
     /// A positive Win32 error keeps its low 16 bits inside a failure HRESULT, so 5 becomes
-    /// 0x80070005. Zero or a value already negative passes through unchanged. sk is then called
-    /// with the result.
+    /// 0x80070005. Zero or a value already negative passes through unchanged. ThrowHResult is then
+    /// called with the result.
     /// </summary>
-    public static void th() {
+    public static void ThrowLastWin32() {
         uint dw;
         uint hr;
         if ((int)(dw = GetLastError()) > 0)
@@ -414,14 +414,14 @@ partial class Module {
         else
             hr = dw;
 
-        sk((int)hr);
+        ThrowHResult((int)hr);
     }
 
     /// <summary>
-    /// Frees only when the pointer is not the inline buffer at offset 4, matching where tg writes
-    /// short strings.
+    /// Frees only when the pointer is not the inline buffer at offset 4, matching where ConvertToAnsi
+    /// writes short strings.
     /// </summary>
-    public unsafe static void ti(ATL.cc* e) {
+    public unsafe static void FreeAnsi(ATL.CW2AEX* e) {
         uint m;
         if ((m = (uint)*((int*)e)) != ((uint)e + 4)) {
             free((void*)m);
@@ -429,10 +429,10 @@ partial class Module {
     }
 
     /// <summary>
-    /// The handle is cleared after closing, so a second call does nothing and returns 0. uj does
-    /// the same but discards the result.
+    /// The handle is cleared after closing, so a second call does nothing and returns 0.
+    /// DestroyRegKey does the same but discards the result.
     /// </summary>
-    public unsafe static int to(ATL.CRegKey* e) {
+    public unsafe static int CloseRegKey(ATL.CRegKey* e) {
         int r = 0;
 
         uint t;
@@ -447,13 +447,13 @@ partial class Module {
     /// <summary>
     /// Frees only a heap buffer; the inline buffer at offset 4 lives inside the object.
     /// </summary>
-    public unsafe static void ts(ATL.ci* e) {
+    public unsafe static void FreeCharBuffer(ATL.CTempCharBuffer* e) {
         if (!(*((int*)e) == ((int)e + 4))) {
-            tt(e);
+            FreeCharBufferHeap(e);
         }
     }
 
-    public unsafe static void tt(ATL.ci* e) {
+    public unsafe static void FreeCharBufferHeap(ATL.CTempCharBuffer* e) {
         free((void*)*((int*)e));
     }
 
@@ -461,21 +461,21 @@ partial class Module {
     /// Up to 1024 elements the inline storage at offset 4 is used and nothing is allocated. Above
     /// that the element count is passed on as the byte count to malloc.
     /// </summary>
-    public unsafe static sbyte* tu(ATL.ci* e, uint nElements) {
+    public unsafe static sbyte* AllocateCharBuffer(ATL.CTempCharBuffer* e, uint nElements) {
         if (nElements <= 1024) {
             *(int*)e = (int)((byte*)e + 4);
         } else {
-            tv(e, nElements);
+            AllocateCharBufferHeap(e, nElements);
         }
 
         return *((sbyte**)e);
     }
 
-    public unsafe static void tv(ATL.ci* e, uint nBytes) {
+    public unsafe static void AllocateCharBufferHeap(ATL.CTempCharBuffer* e, uint nBytes) {
 	    sbyte* pc = (sbyte*) malloc(nBytes);
 
 	    if (pc == null)
-		    sk(-2147024882);
+		    ThrowHResult(-2147024882);
 		
 	    *((sbyte**)e) = pc;
     }
@@ -484,7 +484,7 @@ partial class Module {
     /// Sums the byte length of every string plus its terminator, including the closing empty
     /// string, so the whole list is written. For "a\0bc\0\0" the count is 2 + 3 + 1 = 6.
     /// </summary>
-    public unsafe static int tw(ATL.CRegKey* e, sbyte* pszValueName, sbyte* pszValue) {
+    public unsafe static int SetMultiStringValue(ATL.CRegKey* e, sbyte* pszValueName, sbyte* pszValue) {
         uint dwCount = 0;
         sbyte* temp;
         temp = pszValue;
@@ -498,7 +498,7 @@ partial class Module {
         return RegSetValueExA((HKEY__*)*((int*)e), pszValueName, 0, 7, (byte*) pszValue, dwCount);
     }
 
-    public unsafe static void tx(ATL.cj* e) {
+    public unsafe static void ClearArray(ATL.CSimpleArray* e) {
         uint m;
         if ((m = (uint)*((int*)e)) != 0) {
             free((void*)m);
@@ -509,31 +509,31 @@ partial class Module {
 	    *((int*)((byte*) e + 8)) = 0;
     }
 
-    public unsafe static void ty(ATL.ck* e) {
+    public unsafe static void FreeByteBuffer(ATL.CTempByteBuffer* e) {
         if (!(*((int*)e) == ((int)e + 4))) {
-            tz(e);
+            FreeByteBufferHeap(e);
         }
     }
 
-    public unsafe static void tz(ATL.ck* e) {
+    public unsafe static void FreeByteBufferHeap(ATL.CTempByteBuffer* e) {
         free((void*)*((int*)e));
     }
 
-    public unsafe static byte* ua(ATL.ck* e, uint nElements) {
+    public unsafe static byte* AllocateByteBuffer(ATL.CTempByteBuffer* e, uint nElements) {
         if (nElements <= 1024) {
             *(int*)e = ((int)e + 4);
         } else {
-            ub(e, nElements);
+            AllocateByteBufferHeap(e, nElements);
         }
 
         return *((byte**)e);
     }
 
-    public unsafe static void ub(ATL.ck* e, uint nBytes) {
+    public unsafe static void AllocateByteBufferHeap(ATL.CTempByteBuffer* e, uint nBytes) {
 	    byte* pc = (byte*) malloc(nBytes);
 
 	    if (pc == null)
-		    sk(-2147024882);
+		    ThrowHResult(-2147024882);
 		
 	    *((byte**)e) = pc;		
     }
@@ -543,7 +543,7 @@ partial class Module {
     /// to 11. Digits subtract 48 and lowercase letters subtract 87 the same way. Any other
     /// character returns 0, the same as '0'.
     /// </summary>
-    public unsafe static byte uc(ATL.CRegistryVirtualMachine* e, sbyte ch) {
+    public unsafe static byte HexDigitValue(ATL.CRegistryVirtualMachine* e, sbyte ch) {
 		switch (ch)
 		{
         case 48:
@@ -583,7 +583,7 @@ partial class Module {
     /// from 1 (0, 1, 2, 4, ...). A failed realloc returns 0 and leaves the array and both fields
     /// unchanged.
     /// </summary>
-    public unsafe static int ug(ATL.cj* e, sbyte* t) {        
+    public unsafe static int AddToArray(ATL.CSimpleArray* e, sbyte* t) {        
         int n;
 	    sbyte* p;
 
@@ -608,15 +608,15 @@ partial class Module {
 		    *(int*)e = (int)p;
 	    }
 
-        uh(e, *(int*)((byte*)e + 4), t);
+        SetArrayAt(e, *(int*)((byte*)e + 4), t);
 	
 	    *(int*)((byte*) e + 4) = *(int*)((byte*) e + 4) + 1;
 
         return 1;
     }
 
-    public unsafe static void uh(ATL.cj* e, int nIndex, sbyte* t) {
-        ATL.cj.Wrapper* ptr = (ATL.cj.Wrapper*)((*(int*) e) + nIndex);
+    public unsafe static void SetArrayAt(ATL.CSimpleArray* e, int nIndex, sbyte* t) {
+        ATL.CSimpleArray.Wrapper* ptr = (ATL.CSimpleArray.Wrapper*)((*(int*) e) + nIndex);
         System.Boolean done = false;
         try {
             if (ptr != null)
@@ -624,16 +624,16 @@ partial class Module {
             done = true;
         } finally {
             if (!done) {
-                ui(ptr, (sbyte*)(*(int*)e + nIndex));
+                DeleteArrayWrapper(ptr, (sbyte*)(*(int*)e + nIndex));
             }
         }
     }
 
-    public unsafe static void ui(void* pThis, sbyte* place)
+    public unsafe static void DeleteArrayWrapper(void* pThis, sbyte* place)
     {
     }
 
-    public unsafe static void uj(ATL.CRegKey* e) {
+    public unsafe static void DestroyRegKey(ATL.CRegKey* e) {
         uint t;
         if ((t = (uint)*(int*)e) != 0) {
             RegCloseKey((HKEY__*)t);
@@ -642,9 +642,9 @@ partial class Module {
     }
 
     /// <summary>
-    /// Same mapping as th, but the value is returned instead of handed to sk.
+    /// Same mapping as ThrowLastWin32, but the value is returned instead of handed to ThrowHResult.
     /// </summary>
-    public static int uk(uint nError) {
+    public static int HResultFromWin32(uint nError) {
         uint dw;
         if ((int)nError <= 0)
             dw = nError;
@@ -654,8 +654,8 @@ partial class Module {
         return (int)dw;
     }
 
-    public unsafe static void ul(ATL.cm* e) {
-	    we((void*)*((int*)e));
+    public unsafe static void FreeHeapPtr(ATL.CHeapPtr* e) {
+	    CrtFree((void*)*((int*)e));
         *((int*)e) = 0;
     }
 
@@ -664,7 +664,7 @@ partial class Module {
     /// bytes. If the second realloc fails, the key array stays enlarged but the count is not
     /// advanced, and 0 is returned.
     /// </summary>
-    public unsafe static int un(ATL.ai* e, sbyte** key, sbyte** val) {
+    public unsafe static int AddToMap(ATL.CSimpleMap* e, sbyte** key, sbyte** val) {
         sbyte** pKeys = (sbyte**) realloc((void*)*(int*)e, (uint)(*(int*)((byte*) e + 8) * 4 + 4));
 
         if (pKeys == null)
@@ -681,19 +681,19 @@ partial class Module {
         *((int*)((byte*) e + 4)) = (int)pVals;
 
 
-        uo(e, *((int*)((byte*) e + 8)), key, val);
+        SetMapAt(e, *((int*)((byte*) e + 8)), key, val);
 
         *((int*)((byte*) e + 8)) = *((int*)((byte*) e + 8)) + 1;
         return 1;
     }
 
-    public unsafe static void uo(ATL.ai* e, int nIndex, sbyte** key, sbyte** val) {
-        ATL.ai.cn* keySlot;
-        ATL.ai.cn* valSlot;
+    public unsafe static void SetMapAt(ATL.CSimpleMap* e, int nIndex, sbyte** key, sbyte** val) {
+        ATL.CSimpleMap.Wrapper* keySlot;
+        ATL.CSimpleMap.Wrapper* valSlot;
         int n;
 
         n = (nIndex * 4);
-        keySlot = (ATL.ai.cn*)(n + (*(int*)e));
+        keySlot = (ATL.CSimpleMap.Wrapper*)(n + (*(int*)e));
         System.Boolean keyDone = false;
         try {
             if (keySlot != null)
@@ -701,11 +701,11 @@ partial class Module {
             keyDone = true;
         } finally {
             if (!keyDone) {
-                up(keySlot, (sbyte**)(*(int *) e + nIndex * 4));
+                DeleteMapWrapper(keySlot, (sbyte**)(*(int *) e + nIndex * 4));
             }
         }
 
-        valSlot = (ATL.ai.cn*)(*((int*)((byte*)e + 4)) + n);
+        valSlot = (ATL.CSimpleMap.Wrapper*)(*((int*)((byte*)e + 4)) + n);
         System.Boolean valDone = false;
         try {
             if (valSlot != null)
@@ -713,16 +713,16 @@ partial class Module {
             valDone = true;
         } finally {
             if (!valDone) {
-                up(valSlot, (sbyte**)(*(int*) ((byte*) e + 4) + nIndex * 4));
+                DeleteMapWrapper(valSlot, (sbyte**)(*(int*) ((byte*) e + 4) + nIndex * 4));
             }
         }
     }
 
-    public unsafe static void up(void* pThis, sbyte** place)
+    public unsafe static void DeleteMapWrapper(void* pThis, sbyte** place)
     {
     }
 
-    public static int ur() {
+    public static int HResultFromLastError() {
         uint dw;
         uint hr;
         if ((int)(dw = GetLastError()) > 0)
@@ -738,13 +738,13 @@ partial class Module {
     /// mallocs 108 bytes. The caller gets the address just past the header. On failure null is
     /// returned and the list is left unchanged.
     /// </summary>
-    public unsafe static void* uv(ATL._ATL_SAFE_ALLOCA_IMPL.q* e, uint nRequestedSize) {
+    public unsafe static void* SafeAllocate(ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager* e, uint nRequestedSize) {
         uint nCount;
-        ATL._ATL_SAFE_ALLOCA_IMPL.q.CAtlSafeAllocBufferNode* pNode;
+        ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager.CAtlSafeAllocBufferNode* pNode;
     
         nCount = 8 + nRequestedSize;
     
-        pNode = (ATL._ATL_SAFE_ALLOCA_IMPL.q.CAtlSafeAllocBufferNode*)malloc(nCount);
+        pNode = (ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager.CAtlSafeAllocBufferNode*)malloc(nCount);
     
         if (pNode == null)
             return null;
@@ -755,30 +755,30 @@ partial class Module {
         return ((void *)((byte *)pNode + 8));
     }
 
-    public static uint uz() {
+    public static uint GetConversionCodePage() {
 	    return 3;
     }
 
-    public unsafe static void vb(ATL.CComBSTR* e) {
+    public unsafe static void FreeBstr(ATL.CComBSTR* e) {
 	    SysFreeString((ushort*)*(int*)e);
     }
 
-    public static void vc(System.Boolean bRegister)
+    public static void UpdateRegistration(System.Boolean bRegister)
     {
 
     }
 
-    public unsafe static ATL._ATL_CATMAP_ENTRY *vd()
+    public unsafe static ATL._ATL_CATMAP_ENTRY *GetCategoryMap()
     {
 	    return null;
     }
 
     /// <summary>
-    /// For reason 1, loading is refused (0) when lq is set. Every other reason reports success.
+    /// For reason 1, loading is refused (0) when initFailed is set. Every other reason reports success.
     /// </summary>
     public unsafe static int DllMain(HINSTANCE__* hInstance, uint dwReason, void* lpReserved) {
 	    if (dwReason == 1) {
-		    if (lq)
+		    if (initFailed)
 			    return 0;
 		    else
 			    return 1;
@@ -787,15 +787,15 @@ partial class Module {
 	    return 1;
     }
 
-    public unsafe static int vn(ATL.CAtlModule* e) {
+    public unsafe static int GetLockCount(ATL.CAtlModule* e) {
         return *(int*)((byte*) e + 8);
     }
 
-    public unsafe static int vo(ATL.CAtlModule* e) {
+    public unsafe static int Unlock(ATL.CAtlModule* e) {
         return InterlockedDecrement((int*)((byte*) e + 8));
     }
 
-    public unsafe static int vp(ATL.CAtlModule* e) {
+    public unsafe static int Lock(ATL.CAtlModule* e) {
         return InterlockedIncrement((int*)((byte*) e + 8));
     }
 
@@ -818,7 +818,7 @@ partial class Module {
     /// slash or colon. For "C:\dir\a.dll" that is 7. A null or empty path gives 0, and a path
     /// ending in a separator gives its full length.
     /// </summary>
-    public unsafe static uint vy(ushort* lpszPathName)
+    public unsafe static uint GetFileNameOffset(ushort* lpszPathName)
     {
 
         if (lpszPathName == null)

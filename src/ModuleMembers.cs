@@ -13,16 +13,16 @@ partial class Module {
     /// <summary>
     /// Set when the module failed to initialise; DllMain then refuses to load.
     /// </summary>
-    public static System.Boolean lq;
+    public static System.Boolean initFailed;
 
     /// <summary>
     /// Always throws, even for 0, an exception that carries hr as its HResult.
     /// </summary>
-    public static void sk(int hr) {
+    public static void ThrowHResult(int hr) {
         throw new System.Runtime.InteropServices.COMException(null, hr);
     }
 
-    public unsafe static void we(void* p) {
+    public unsafe static void CrtFree(void* p) {
         free(p);
     }
 
@@ -30,17 +30,17 @@ partial class Module {
     /// Releases the BSTR at offset 24, the BodyPart handle at 20 and the EmailMessage handle at 16.
     /// The memory of the object itself stays with the caller.
     /// </summary>
-    public unsafe static void ro(CEmailMessage* e) {
-        vb((ATL.CComBSTR*)((byte*)e + 24));
-        qn((an*)((byte*)e + 20));
-        qk((am*)((byte*)e + 16));
+    public unsafe static void DestroyEmailMessage(CEmailMessage* e) {
+        FreeBstr((ATL.CComBSTR*)((byte*)e + 24));
+        FreeBodyPartRoot((BodyPartRoot*)((byte*)e + 20));
+        FreeEmailMessageRoot((EmailMessageRoot*)((byte*)e + 16));
     }
 
     /// <summary>
     /// Creates a zeroed object holding a new EmailMessage at offset 16 and a new BodyPart at 20,
     /// with its first reference taken.
     /// </summary>
-    public unsafe static int qw(void* pv, _GUID* riid, void** ppv) {
+    public unsafe static int CreateObject(void* pv, _GUID* riid, void** ppv) {
         CEmailMessage* e = (CEmailMessage*)malloc((uint)sizeof(CEmailMessage));
         if (e == null)
             return -2147024882;
@@ -50,7 +50,7 @@ partial class Module {
 
         *(int*)((byte*)e + 16) = (int)System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(new Quiksoft.EasyMail.SMTP.EmailMessage()));
         *(int*)((byte*)e + 20) = (int)System.Runtime.InteropServices.GCHandle.ToIntPtr(System.Runtime.InteropServices.GCHandle.Alloc(new Quiksoft.EasyMail.SMTP.BodyPart()));
-        rc((ATL.ap*)e);
+        InternalAddRef((ATL.ap*)e);
 
         *ppv = e;
         return 0;
@@ -59,7 +59,7 @@ partial class Module {
     /// <summary>
     /// Aggregation is not supported.
     /// </summary>
-    public unsafe static int qx(void* pv, _GUID* riid, void** ppv) {
+    public unsafe static int RefuseAggregation(void* pv, _GUID* riid, void** ppv) {
         *ppv = null;
         return -2147221232;
     }
