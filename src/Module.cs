@@ -12,19 +12,13 @@ partial class Module {
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
 
-        IntPtr temp;
-        temp = System.Runtime.InteropServices.Marshal.StringToBSTR(msg.Subject);
-
-        IntPtr result;
-        result = temp;
-        *((int*)pVal) = (int)result.ToPointer();
+        *pVal = (ushort*)System.Runtime.InteropServices.Marshal.StringToBSTR(msg.Subject);
 
         return 0;
     }
 
     public unsafe static int SetSubject(CEmailMessage* e, ushort* newVal) {
-        IntPtr ptr;
-        *((int*)(&ptr)) = *(int*)((byte*)e + 16);
+        IntPtr ptr = new IntPtr(*(int*)((byte*)e + 16));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
 
@@ -40,19 +34,13 @@ partial class Module {
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.BodyPart msg = (Quiksoft.EasyMail.SMTP.BodyPart) gch.Target;
 
-        IntPtr temp;
-        temp = System.Runtime.InteropServices.Marshal.StringToBSTR(msg.Body);
-
-        IntPtr result;
-        result = temp;
-        *((int*)pVal) = (int)result.ToPointer();
+        *pVal = (ushort*)System.Runtime.InteropServices.Marshal.StringToBSTR(msg.Body);
 
         return 0;
     }
 
     public unsafe static int SetBody(CEmailMessage* e, ushort* newVal) {
-        IntPtr ptr;
-        *((int*)(&ptr)) = *(int*)((byte*)e + 20);
+        IntPtr ptr = new IntPtr(*(int*)((byte*)e + 20));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.BodyPart msg = (Quiksoft.EasyMail.SMTP.BodyPart) gch.Target;
 
@@ -66,8 +54,7 @@ partial class Module {
     /// another entry, and duplicates are not checked.
     /// </summary>
     public unsafe static int AddTo(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
-        IntPtr ptr;
-        *((int*)(&ptr)) = *(int*)((byte*)e + 16);
+        IntPtr ptr = new IntPtr(*(int*)((byte*)e + 16));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
 
@@ -80,8 +67,7 @@ partial class Module {
     }
 
     public unsafe static int AddCC(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
-        IntPtr ptr;
-        *((int*)(&ptr)) = *(int*)((byte*)e + 16);
+        IntPtr ptr = new IntPtr(*(int*)((byte*)e + 16));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
 
@@ -94,8 +80,7 @@ partial class Module {
     }
 
     public unsafe static int AddBCC(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
-        IntPtr ptr;
-        *((int*)(&ptr)) = *(int*)((byte*)e + 16);
+        IntPtr ptr = new IntPtr(*(int*)((byte*)e + 16));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
 
@@ -108,8 +93,7 @@ partial class Module {
     }
 
     public unsafe static int SetFrom(CEmailMessage* e, ushort* bstrName, ushort* bstrEmail) {
-        IntPtr ptr;
-        *((int*)(&ptr)) = *(int*)((byte*)e + 16);
+        IntPtr ptr = new IntPtr(*(int*)((byte*)e + 16));
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
         Quiksoft.EasyMail.SMTP.EmailMessage msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
 
@@ -117,11 +101,6 @@ partial class Module {
         String email = new String((char *) bstrEmail);
 
         msg.From.Email = email;
-
-        *((int*)(&ptr)) = *(int*)((byte*)e + 16);
-        gch = (System.Runtime.InteropServices.GCHandle) ptr;
-        msg = (Quiksoft.EasyMail.SMTP.EmailMessage) gch.Target;
-
         msg.From.Name = name;
 
         return 0;
@@ -131,7 +110,7 @@ partial class Module {
     /// Reads and writes only 16 bits at offset 28, so the upper part of a wider value is lost.
     /// </summary>
     public unsafe static int GetShortValue(CEmailMessage* e, ushort* pVal) {
-        *((short*)pVal) = *((short*)((byte*)e + 28));
+        *pVal = *((ushort*)((byte*)e + 28));
         return 0;
     }
 
@@ -259,8 +238,7 @@ partial class Module {
     }
 
     public unsafe static Quiksoft.EasyMail.SMTP.BodyPart GetBodyPart(BodyPartRoot* e) {
-        IntPtr ptr;
-        *(int*)(&ptr) = *(int*)e;
+        IntPtr ptr = new IntPtr(*(int*)e);
         System.Runtime.InteropServices.GCHandle gch = (System.Runtime.InteropServices.GCHandle) ptr;
 
         return (Quiksoft.EasyMail.SMTP.BodyPart) gch.Target;
@@ -352,7 +330,7 @@ partial class Module {
     /// </summary>
     public unsafe static void ClearExpansionVector(ATL.CVMExpansionVector* e) {
         uint m;
-        if ((m = (uint)*(int*)((byte*)e + 0)) != 0) {
+        if ((m = (uint)*(int*)e) != 0) {
                 free((void*)m);
                 *((int*)e) = 0;
         }
